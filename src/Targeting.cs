@@ -395,5 +395,12 @@ public static partial class Apps
         void GetArguments([System.Runtime.InteropServices.Out, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] System.Text.StringBuilder args, int cch);
     }
 
+    // The Shell's ShellLink class (CLSID_ShellLink): the object behind IShellLinkW and IPersistFile.
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLinkCoClass
+    {
+    }
+
     #endregion
 }
