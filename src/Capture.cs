@@ -271,8 +271,8 @@ public sealed class Capture
                 var sel = tp.GetSelection();
                 if (sel.Length > 0)
                 {
-                    var before = sel[0].Clone();
-                    before.MoveEndpointByRange(TextPatternRangeEndpoint.End, tp.DocumentRange, TextPatternRangeEndpoint.Start);
+                    var before = tp.DocumentRange.Clone();
+                    before.MoveEndpointByRange(TextPatternRangeEndpoint.End, sel[0], TextPatternRangeEndpoint.Start);
                     int start = before.GetText(-1).Length;
                     int len = sel[0].GetText(-1).Length;
                     return (Math.Min(start, textLength), Math.Min(start + len, textLength));
