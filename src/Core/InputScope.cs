@@ -92,7 +92,7 @@ public static class InputScope
             var enabledInfo = element.Current;
             if (!enabledInfo.IsEnabled) return Decision.No("disabled");
             var offscreenInfo = element.Current;
-            if (offscreenInfo.IsOffscreen) return Decision.No(string.Empty);
+            if (offscreenInfo.IsOffscreen) return Decision.No("offscreen");
         }
         catch (Exception e) { return Decision.No("state-unreadable: " + e.GetType().Name); }
 
