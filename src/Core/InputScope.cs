@@ -50,7 +50,7 @@ public static class InputScope
     /// "OptionalPin" still looks like "pin".</summary>
     public static string? SensitiveNameMatch(string descriptor)
     {
-        var spaced = Regex.Replace(descriptor, "([a-z0-9])([A-Z])", "$1 $2");
+        var spaced = Regex.Replace(descriptor, "([a-z])([A-Z])", "$1 $2");
         var words = Regex.Split(spaced, "[^A-Za-z0-9]+")
             .Where(w => w.Length > 0)
             .Select(w => w.ToLowerInvariant());
