@@ -421,7 +421,7 @@ public sealed class Capture
         try
         {
             var r = element.Current.BoundingRectangle;
-            return Usable(r) ? (Rect?)r : null;
+            return Usable(r) ? r : null;
         }
         catch { return null; }
     }

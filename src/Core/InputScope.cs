@@ -67,8 +67,7 @@ public static class InputScope
         string controlType;
         try
         {
-            var info = element.Current;
-            controlType = info.ControlType.ProgrammaticName.Replace("ControlType.", string.Empty);
+            controlType = element.Current.ControlType.ProgrammaticName.Replace("ControlType.", string.Empty);
         }
         catch (Exception e) { return Decision.No("control-type-unreadable: " + e.GetType().Name); }
 
@@ -83,16 +82,13 @@ public static class InputScope
 
         try
         {
-            var info = element.Current;
-            if (info.IsPassword) return Decision.No("is-password");
+            if (element.Current.IsPassword) return Decision.No("is-password");
         }
         catch (Exception e) { return Decision.No("is-password-unreadable: " + e.GetType().Name); }
         try
         {
-            var enabledInfo = element.Current;
-            if (!enabledInfo.IsEnabled) return Decision.No("disabled");
-            var offscreenInfo = element.Current;
-            if (offscreenInfo.IsOffscreen) return Decision.No("offscreen");
+            if (!element.Current.IsEnabled) return Decision.No("disabled");
+            if (element.Current.IsOffscreen) return Decision.No("offscreen");
         }
         catch (Exception e) { return Decision.No("state-unreadable: " + e.GetType().Name); }
 
@@ -130,7 +126,7 @@ public static class InputScope
     public static bool IsExcel(AutomationElement element)
     {
         int pid;
-        try { var info = element.Current; pid = info.ProcessId; }
+        try { pid = element.Current.ProcessId; }
         catch { return false; }
         lock (ExcelPids) if (ExcelPids.TryGetValue(pid, out var known)) return known;
         var excel = false;
@@ -154,8 +150,7 @@ public static class InputScope
     {
         try
         {
-            var info = element.Current;
-            return info.ControlType == ControlType.DataItem && IsExcel(element);
+            return element.Current.ControlType == ControlType.DataItem && IsExcel(element);
         }
         catch { return false; }
     }
