@@ -80,7 +80,7 @@ public static class Program
         }
         if (req == null) return;
 
-        var sw = DateTime.UtcNow;
+        var started = DateTime.UtcNow;
         try
         {
             var result = Dispatch(req);
@@ -91,7 +91,7 @@ public static class Program
             _log.Error("rpc", $"{req.Method} threw: {ex.GetType().Name}: {ex.Message}");
             Emit(new { id = req.Id, ok = false, error = $"{ex.GetType().Name}: {ex.Message}" });
         }
-        _log.Debug("rpc", $"{req.Method} {(DateTime.UtcNow - sw).TotalMilliseconds:F0}ms");
+        _log.Debug("rpc", $"{req.Method} {(DateTime.UtcNow - started).TotalMilliseconds:F0}ms");
     }
 
     static object? Dispatch(Request req)
